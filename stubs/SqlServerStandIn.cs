@@ -46,8 +46,8 @@ public class SqlServerStandIn
 			var payload = new MemoryStream() ;
 			var writer = new BinaryWriter( payload ) ;
 			var rows = Rows ;
-			if ( header[ 0 ] == 0x12 ) writer.Write( Convert.FromHexString( "00000B000601001100" + "01FF10000000000002" ) ) ;
-			else if ( header[ 0 ] == 0x10 ) writer.Write( Convert.FromHexString( "AD0A000174000004001000000" + "0FD0000C1000000000000000000" ) ) ;
+			if ( header[ 0 ] == 0x12 ) writer.Write( Convert.FromHexString( "00000B00060100110001FF10000000000002" ) ) ;
+			else if ( header[ 0 ] == 0x10 ) writer.Write( Convert.FromHexString( "AD0A0001740000040010000000FD0000C1000000000000000000" ) ) ;
 			else if ( header[ 0 ] != 0x01 ) continue ;
 			else
 			{
