@@ -63,8 +63,8 @@ public class SqlServerStandIn
 					writer.Write( (byte) 0xD1 ) ;
 					foreach ( var value in new[] { row.Key, row.Value } )
 					{
-						writer.Write( (ushort) ( value.Length * 2 ) ) ;
-						writer.Write( Encoding.Unicode.GetBytes( value ) ) ;
+						writer.Write( (ushort) ( value?.Length * 2 ?? 0xFFFF ) ) ;
+						writer.Write( Encoding.Unicode.GetBytes( value ?? "" ) ) ;
 					}
 				}
 				writer.Write( Convert.FromHexString( "FD1000C100" ) ) ;

@@ -11,9 +11,10 @@ public class DatabaseConfigurationTests
 	public void LoadsRowsAndReloadsOnChangeUntilDisposed()
 	{
 		using var server = new SqlServerStandIn() ;
-		server.Rows = new Dictionary<string,string> { [ "A" ] = "1", [ "B:C" ] = "2" } ;
+		server.Rows = new Dictionary<string,string> { [ "A" ] = "1", [ "B:C" ] = "2", [ "N" ] = null } ;
 		var root = Build( server.ConnectionString, "true", null ) ;
 		Assert.Equal( "1", root[ "A" ] ) ;
+		Assert.Equal( "1", root[ "a" ] ) ;
 		Assert.Equal( "2", root[ "B:C" ] ) ;
 
 		server.Rows = new Dictionary<string,string> { [ "A" ] = "3" } ;

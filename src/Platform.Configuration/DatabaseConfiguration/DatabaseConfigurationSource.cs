@@ -95,7 +95,7 @@ namespace Platform.Configuration.DatabaseConfiguration
 		{
 			if ( !_IsEnabled ) return ;
 
-			var temp = new Dictionary<string,string>() ;
+			var temp = new Dictionary<string,string>( StringComparer.OrdinalIgnoreCase ) ;
 			try
 			{
 				using ( var connection = new SqlConnection( _ConnectionString ) )
@@ -111,7 +111,7 @@ namespace Platform.Configuration.DatabaseConfiguration
 					while ( reader.Read() )
 					{
 						string key = reader.GetString( 0 ) ;
-						string value = reader.GetString( 1 ) ;
+						string value = reader.IsDBNull( 1 ) ? null : reader.GetString( 1 ) ;
 
 						temp[ key ] = value ;
 					}
