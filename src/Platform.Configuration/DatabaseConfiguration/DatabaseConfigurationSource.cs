@@ -95,7 +95,7 @@ namespace Platform.Configuration.DatabaseConfiguration
 		{
 			if ( !_IsEnabled ) return ;
 
-			var temp = new Dictionary<string,string>( StringComparer.OrdinalIgnoreCase ) ;
+			var data = new Dictionary<string,string>( StringComparer.OrdinalIgnoreCase ) ;
 			try
 			{
 				using ( var connection = new SqlConnection( _ConnectionString ) )
@@ -113,11 +113,11 @@ namespace Platform.Configuration.DatabaseConfiguration
 						string key = reader.GetString( 0 ) ;
 						string value = reader.IsDBNull( 1 ) ? null : reader.GetString( 1 ) ;
 
-						temp[ key ] = value ;
+						data[ key ] = value ;
 					}
 				}
 
-				Data = temp ;
+				Data = data ;
 			}
 			catch ( Exception exc )
 			{
